@@ -55,6 +55,17 @@ public partial class MainForm
         MIB_TCP_STATE_DELETE_TCB = 12
     }
 
+    private enum TCP_TABLE_CLASS : int
+    {
+        TCP_TABLE_OWNER_PID_ALL = 5
+    }
+
+    private enum TCP_ESTATS_TYPE : int
+    {
+        TcpConnectionEstatsPath = 3,
+        TcpConnectionEstatsBandwidth = 7
+    }
+
 
     /// <summary>
     /// Field order and the 4-byte packing must match the native path statistics block, or every
@@ -279,9 +290,8 @@ public partial class MainForm
 
                     try
                     {
-                        // p is reused from the previous row when this lookup throws (for example
-                        // when the process has exited), so the row below may show the previous
-                        // process name. On the very first row p is still null in that case.
+                        // A row whose process cannot be looked up (for example when it has exited,
+                        // or PID 0 under Mono) is skipped like the idle process's rows.
                         p = Process.GetProcessById(Convert.ToInt32(row.dwOwningPid));
                         // Rows owned by the idle process or by this tool itself are skipped, but
                         // they still step the progress bar so that it reaches its maximum.
@@ -313,7 +323,12 @@ public partial class MainForm
                             continue;
                         }
                     }
-                    catch { }
+                    catch
+                    {
+                        TransferRowToPtr(ref rowPtr, ref row);
+
+                        continue;
+                    }
 
                     listItem = new ListViewItem();
 
