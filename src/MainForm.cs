@@ -117,8 +117,7 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Default marshalling turns each bool into a 4-byte BOOL, which fixes the size passed to the
-    /// native call.
+    /// Each peaked flag is a 1-byte BOOLEAN in the native block, so both are marshalled as U1.
     /// </summary>
     public struct TCP_ESTATS_BANDWIDTH_ROD_v0
     {
@@ -126,7 +125,9 @@ public partial class MainForm
         public UInt64 InboundBandwidth;
         public UInt64 OutboundInstability;
         public UInt64 InboundInstability;
+        [MarshalAs(UnmanagedType.U1)]
         public bool OutboundBandwidthPeaked;
+        [MarshalAs(UnmanagedType.U1)]
         public bool InboundBandwidthPeaked;
     }
 
@@ -186,11 +187,12 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Pack = 1 with a 1-byte bool matches the 1-byte buffer passed with it.
+    /// Pack = 1 with the bool marshalled as 1 byte (U1) matches the 1-byte buffer passed with it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct TcpEstatsWriteFlag
     {
+        [MarshalAs(UnmanagedType.U1)]
         public bool EnableWrite;
     }
 

@@ -39,7 +39,7 @@ enum { PATH_SMOOTHED_RTT = 27, PATH_MAX_RTT = 29, PATH_MIN_RTT, PATH_SUM_RTT, PA
 typedef struct
 {
     uint64_t outbound_bandwidth, inbound_bandwidth, outbound_instability, inbound_instability;
-    int32_t outbound_bandwidth_peaked, inbound_bandwidth_peaked;
+    uint8_t outbound_bandwidth_peaked, inbound_bandwidth_peaked;
 } bandwidth_rod;
 
 /* Linux's TCP state numbers (1 ESTABLISHED ... 11 CLOSING) as MIB_TCP_STATE values. */
