@@ -259,6 +259,15 @@ public partial class MainForm
             {
                 lResult = GetExtendedTcpTable(hTable, ref size, true, af, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL, 0);
 
+                // 122 is ERROR_INSUFFICIENT_BUFFER: the table grew since its size was read, and size
+                // now holds what it needs, so the buffer is allocated again and the call repeated.
+                if (lResult == 122)
+                {
+                    Marshal.FreeHGlobal(hTable);
+                    hTable = Marshal.AllocHGlobal(size);
+                    continue;
+                }
+
                 // Get out in the event of an error.
                 if (lResult != 0)
                 {
@@ -823,7 +832,8 @@ public partial class MainForm
                     ControlExtensions.InvokeSafe(sts, () => { tsProgress.PerformStep(); UpdateProgress(tsProgress); });
                 }
 
-                // The while loop runs once; break leaves it after the table has been processed.
+                // The while loop repeats only while the table outgrows the buffer; break leaves it
+                // after the table has been processed.
                 break;
             }
         }
