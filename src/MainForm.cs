@@ -934,11 +934,11 @@ public partial class MainForm
         {
             MessageBox.Show("No states selected!", "None selected", MessageBoxButtons.OK, MessageBoxIcon.Stop);
         }
-        else
+        else if (!btsCollect.IsBusy)
         {
             lvResult.Items.Clear();
-            // RunWorkerAsync throws if the worker is already busy. The timer path checks IsBusy
-            // first, but this path does not.
+            // RunWorkerAsync throws if the worker is already busy, so, as on the timer path, a
+            // refresh that is already running is left to finish.
             btsCollect.RunWorkerAsync(1);
             btnClose.Enabled = false;
             btnInternet.Enabled = false;

@@ -255,6 +255,11 @@ public class MainFormTests : IClassFixture<RunningProgram>, IDisposable
             WaitFor(Idle);
             Assert.False(OnUi(() => { auto.Checked = false; return timer.Enabled; }));
 
+            // Checked while a refresh runs: that refresh finishes and the timer starts.
+            Assert.True(OnUi(() => { Part<Button>("btnClose").PerformClick(); auto.Checked = true; return timer.Enabled; }));
+            WaitFor(Idle);
+            OnUi(() => auto.Checked = false);
+
             SetStates(false, false);
             form.BeginInvoke((Action)(() => auto.Checked = true));
             Assert.Equal("None selected", CloseMessageBox());
