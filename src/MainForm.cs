@@ -650,7 +650,7 @@ public partial class MainForm
 
                             if (result_ != 0)
                             {
-                                lvResult.ShowItemToolTips = true;
+                                ControlExtensions.InvokeSafe(lvResult, () => lvResult.ShowItemToolTips = true);
 
                                 //MARK AS FAILED:
                                 listItem.UseItemStyleForSubItems = false;
@@ -1044,6 +1044,7 @@ public partial class MainForm
                 // Timeout in ms for the single echo request.
                 int timeout = 120;
                 PingReply reply = ping.Send(address, timeout, buffer, options);
+                ping.Dispose();
                 if (reply.Status == IPStatus.Success)
                 {
                     MeasureRoute(address, txtsvrip.Text);
