@@ -650,8 +650,6 @@ public partial class MainForm
 
                             if (result_ != 0)
                             {
-                                ControlExtensions.InvokeSafe(lvResult, () => lvResult.ShowItemToolTips = true);
-
                                 //MARK AS FAILED:
                                 listItem.UseItemStyleForSubItems = false;
                                 listItem.ForeColor = Color.Gray;
@@ -659,6 +657,7 @@ public partial class MainForm
 
                                 ControlExtensions.InvokeSafe(sts, () =>
                                 {
+                                    lvResult.ShowItemToolTips = true;
                                     lvResult.Items.Add(listItem);
                                     tsProgress.PerformStep();
                                     UpdateProgress(tsProgress);
