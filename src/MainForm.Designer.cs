@@ -12,25 +12,25 @@ public sealed partial class MainForm : Form
     private Button btnInternet;
     private ListView lvResult;
     private ColumnHeader FromColumn;
-    private ColumnHeader FromIpColumn;
+    private ColumnHeader MaxRttColumn;
     private ColumnHeader ToColumn;
-    private ColumnHeader ToIpColumn;
+    private ColumnHeader MinRttColumn;
     private ColumnHeader StateColumn;
     private ColumnHeader AppColumn;
 
-    private ColumnHeader avCol;
+    private ColumnHeader InboundColumn;
     private ColumnHeader PName;
     private BackgroundWorker btsCollect;
 
     private StatusStrip sts;
     private ToolStripProgressBar tsProgress;
 
-    private ColumnHeader maxCol;
-    private ColumnHeader minCol;
+    private ColumnHeader AverageRttColumn;
+    private ColumnHeader CurrentRttColumn;
     private ToolStripStatusLabel tslProgress;
 
     private TextBox txtsvrip;
-    private ColumnHeader thRCol;
+    private ColumnHeader OutboundColumn;
     private GroupBox gbBandwidth;
     private Label lbBandwidth;
     private ToolTip ttIT;
@@ -74,12 +74,12 @@ public sealed partial class MainForm : Form
         this.StateColumn = new System.Windows.Forms.ColumnHeader();
         this.FromColumn = new System.Windows.Forms.ColumnHeader();
         this.ToColumn = new System.Windows.Forms.ColumnHeader();
-        this.FromIpColumn = new System.Windows.Forms.ColumnHeader();
-        this.ToIpColumn = new System.Windows.Forms.ColumnHeader();
-        this.maxCol = new System.Windows.Forms.ColumnHeader();
-        this.minCol = new System.Windows.Forms.ColumnHeader();
-        this.avCol = new System.Windows.Forms.ColumnHeader();
-        this.thRCol = new System.Windows.Forms.ColumnHeader();
+        this.MaxRttColumn = new System.Windows.Forms.ColumnHeader();
+        this.MinRttColumn = new System.Windows.Forms.ColumnHeader();
+        this.AverageRttColumn = new System.Windows.Forms.ColumnHeader();
+        this.CurrentRttColumn = new System.Windows.Forms.ColumnHeader();
+        this.InboundColumn = new System.Windows.Forms.ColumnHeader();
+        this.OutboundColumn = new System.Windows.Forms.ColumnHeader();
         this.btsCollect = new System.ComponentModel.BackgroundWorker();
         this.sts = new System.Windows.Forms.StatusStrip();
         this.tslProgress = new System.Windows.Forms.ToolStripStatusLabel();
@@ -146,12 +146,12 @@ public sealed partial class MainForm : Form
             this.StateColumn,
             this.FromColumn,
             this.ToColumn,
-            this.FromIpColumn,
-            this.ToIpColumn,
-            this.maxCol,
-            this.minCol,
-            this.avCol,
-            this.thRCol});
+            this.MaxRttColumn,
+            this.MinRttColumn,
+            this.AverageRttColumn,
+            this.CurrentRttColumn,
+            this.InboundColumn,
+            this.OutboundColumn});
         this.lvResult.Font = new System.Drawing.Font("Verdana", 7.8F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
         this.lvResult.FullRowSelect = true;
         this.lvResult.Location = new System.Drawing.Point(3, 87);
@@ -191,41 +191,41 @@ public sealed partial class MainForm : Form
         this.ToColumn.Text = "To IP/Port";
         this.ToColumn.Width = 140;
         // 
-        // FromIpColumn
+        // MaxRttColumn
         // 
-        this.FromIpColumn.Text = "Max RTT";
-        this.FromIpColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.FromIpColumn.Width = 140;
+        this.MaxRttColumn.Text = "Max RTT";
+        this.MaxRttColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.MaxRttColumn.Width = 140;
         // 
-        // ToIpColumn
+        // MinRttColumn
         // 
-        this.ToIpColumn.Text = "Min RTT";
-        this.ToIpColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.ToIpColumn.Width = 140;
+        this.MinRttColumn.Text = "Min RTT";
+        this.MinRttColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.MinRttColumn.Width = 140;
         // 
-        // maxCol
+        // AverageRttColumn
         // 
-        this.maxCol.Text = "Average RTT";
-        this.maxCol.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.maxCol.Width = 140;
+        this.AverageRttColumn.Text = "Average RTT";
+        this.AverageRttColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.AverageRttColumn.Width = 140;
         // 
-        // minCol
+        // CurrentRttColumn
         // 
-        this.minCol.Text = "Current RTT";
-        this.minCol.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.minCol.Width = 140;
+        this.CurrentRttColumn.Text = "Current RTT";
+        this.CurrentRttColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.CurrentRttColumn.Width = 140;
         // 
-        // avCol
+        // InboundColumn
         // 
-        this.avCol.Text = "Inbound Throughput";
-        this.avCol.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.avCol.Width = 150;
+        this.InboundColumn.Text = "Inbound Throughput";
+        this.InboundColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.InboundColumn.Width = 150;
         // 
-        // thRCol
+        // OutboundColumn
         // 
-        this.thRCol.Text = "Outbound Throughput";
-        this.thRCol.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-        this.thRCol.Width = 150;
+        this.OutboundColumn.Text = "Outbound Throughput";
+        this.OutboundColumn.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+        this.OutboundColumn.Width = 150;
         // 
         // btsCollect
         // 
