@@ -35,16 +35,16 @@ public sealed partial class MainForm : Form
     private Label lbBandwidth;
     private ToolTip ttIT;
     private MenuStrip ms;
-    private ToolStripMenuItem clsopt;
+    private ToolStripMenuItem cmsConnections;
     private ToolStripMenuItem cmsEstabl;
     private ToolStripMenuItem cmsTWai;
     private ToolStripMenuItem cmsSynSnt;
     private ToolStripMenuItem cmsFWai1;
-    private ToolStripMenuItem cmsClsa;
+    private ToolStripMenuItem cmsClosing;
     private ToolStripMenuItem cmsCWai;
     private ToolStripMenuItem cmsSynRcv;
     private ToolStripMenuItem cmsLAck;
-    private ToolStripMenuItem cmsDtTb;
+    private ToolStripMenuItem cmsDeleteTcb;
     private ToolStripMenuItem cmsListening;
     private ToolStripMenuItem cmsClosed;
     private CheckBox chkAuto;
@@ -89,7 +89,7 @@ public sealed partial class MainForm : Form
         this.lbBandwidth = new System.Windows.Forms.Label();
         this.ttIT = new System.Windows.Forms.ToolTip(this.components);
         this.ms = new System.Windows.Forms.MenuStrip();
-        this.clsopt = new System.Windows.Forms.ToolStripMenuItem();
+        this.cmsConnections = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsEstabl = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsListening = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsClosed = new System.Windows.Forms.ToolStripMenuItem();
@@ -97,10 +97,10 @@ public sealed partial class MainForm : Form
         this.cmsSynRcv = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsFWai1 = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsCWai = new System.Windows.Forms.ToolStripMenuItem();
-        this.cmsClsa = new System.Windows.Forms.ToolStripMenuItem();
+        this.cmsClosing = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsLAck = new System.Windows.Forms.ToolStripMenuItem();
         this.cmsTWai = new System.Windows.Forms.ToolStripMenuItem();
-        this.cmsDtTb = new System.Windows.Forms.ToolStripMenuItem();
+        this.cmsDeleteTcb = new System.Windows.Forms.ToolStripMenuItem();
         this.chkAuto = new System.Windows.Forms.CheckBox();
         this.tmrRefresh = new System.Windows.Forms.Timer(this.components);
         this.sts.SuspendLayout();
@@ -320,7 +320,7 @@ public sealed partial class MainForm : Form
         // 
         this.ms.BackColor = System.Drawing.SystemColors.GradientActiveCaption;
         this.ms.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.clsopt});
+            this.cmsConnections});
         this.ms.Location = new System.Drawing.Point(0, 0);
         this.ms.Name = "ms";
         this.ms.Padding = new System.Windows.Forms.Padding(5, 2, 0, 2);
@@ -328,9 +328,9 @@ public sealed partial class MainForm : Form
         this.ms.TabIndex = 7;
         this.ms.Text = "menuStrip1";
         // 
-        // clsopt
+        // cmsConnections
         // 
-        this.clsopt.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+        this.cmsConnections.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.cmsEstabl,
             this.cmsListening,
             this.cmsClosed,
@@ -338,15 +338,15 @@ public sealed partial class MainForm : Form
             this.cmsSynRcv,
             this.cmsFWai1,
             this.cmsCWai,
-            this.cmsClsa,
+            this.cmsClosing,
             this.cmsLAck,
             this.cmsTWai,
-            this.cmsDtTb});
-        this.clsopt.Name = "clsopt";
-        this.clsopt.Size = new System.Drawing.Size(81, 24);
-        this.clsopt.Text = "Connections";
-        this.clsopt.Click += new System.EventHandler((o,e) => { });
-        this.clsopt.MouseLeave += new System.EventHandler((o,e) => { });
+            this.cmsDeleteTcb});
+        this.cmsConnections.Name = "cmsConnections";
+        this.cmsConnections.Size = new System.Drawing.Size(81, 24);
+        this.cmsConnections.Text = "Connections";
+        this.cmsConnections.Click += new System.EventHandler((o,e) => { });
+        this.cmsConnections.MouseLeave += new System.EventHandler((o,e) => { });
         // 
         // cmsEstabl
         // 
@@ -399,12 +399,12 @@ public sealed partial class MainForm : Form
         this.cmsCWai.Size = new System.Drawing.Size(179, 24);
         this.cmsCWai.Text = "CLOSE_WAIT";
         // 
-        // cmsClsa
+        // cmsClosing
         // 
-        this.cmsClsa.CheckOnClick = true;
-        this.cmsClsa.Name = "cmsClsa";
-        this.cmsClsa.Size = new System.Drawing.Size(179, 24);
-        this.cmsClsa.Text = "CLOSING";
+        this.cmsClosing.CheckOnClick = true;
+        this.cmsClosing.Name = "cmsClosing";
+        this.cmsClosing.Size = new System.Drawing.Size(179, 24);
+        this.cmsClosing.Text = "CLOSING";
         // 
         // cmsLAck
         // 
@@ -420,12 +420,12 @@ public sealed partial class MainForm : Form
         this.cmsTWai.Size = new System.Drawing.Size(179, 24);
         this.cmsTWai.Text = "TIME_WAIT";
         // 
-        // cmsDtTb
+        // cmsDeleteTcb
         // 
-        this.cmsDtTb.CheckOnClick = true;
-        this.cmsDtTb.Name = "cmsDtTb";
-        this.cmsDtTb.Size = new System.Drawing.Size(179, 24);
-        this.cmsDtTb.Text = "DELETE_TCB";
+        this.cmsDeleteTcb.CheckOnClick = true;
+        this.cmsDeleteTcb.Name = "cmsDeleteTcb";
+        this.cmsDeleteTcb.Size = new System.Drawing.Size(179, 24);
+        this.cmsDeleteTcb.Text = "DELETE_TCB";
         // 
         // chkAuto
         // 

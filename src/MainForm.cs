@@ -532,7 +532,7 @@ public partial class MainForm
                             }
                             break;
                         case (uint)TcpState.MIB_TCP_STATE_CLOSING:
-                            if (cmsClsa.Checked)
+                            if (cmsClosing.Checked)
                             {
                                 listItem.SubItems.Add(string.Format("{0}", "CLOSING"));
                             }
@@ -571,7 +571,7 @@ public partial class MainForm
                             }
                             break;
                         case (uint)TcpState.MIB_TCP_STATE_DELETE_TCB:
-                            if (cmsDtTb.Checked)
+                            if (cmsDeleteTcb.Checked)
                             {
                                 listItem.SubItems.Add(string.Format("{0}", "DELETE_TCB"));
                             }
