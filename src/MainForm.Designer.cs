@@ -119,7 +119,6 @@ public sealed partial class MainForm : Form
         this.btnClose.Text = "Close";
         this.btnClose.UseVisualStyleBackColor = true;
         this.btnClose.Click += new System.EventHandler(onAllClospopup);
-        this.btnClose.MouseEnter += new System.EventHandler((o,e) => { });
         // 
         // btnInternet
         // 
@@ -230,20 +229,18 @@ public sealed partial class MainForm : Form
         // btsCollect
         // 
         this.btsCollect.DoWork += new System.ComponentModel.DoWorkEventHandler((o,e) => {
-            int item;
+            int job = (int)e.Argument;
 
-            item = int.Parse(e.Argument.ToString());
-
-            if (item == 1)
+            if (job == 1)
             {
                 ControlExtensions.InvokeSafe(btnInternet, () => { lvResult.Enabled = false; });
 
                 LoadConnections();
 
-                ControlExtensions.InvokeSafe(btnInternet, (Action)EnableResultList);
+                ControlExtensions.InvokeSafe(btnInternet, EnableResultList);
             }
 
-            if (item == 2)
+            if (job == 2)
             {
                 StartProbe();
             }
@@ -345,8 +342,6 @@ public sealed partial class MainForm : Form
         this.cmsConnections.Name = "cmsConnections";
         this.cmsConnections.Size = new System.Drawing.Size(81, 24);
         this.cmsConnections.Text = "Connections";
-        this.cmsConnections.Click += new System.EventHandler((o,e) => { });
-        this.cmsConnections.MouseLeave += new System.EventHandler((o,e) => { });
         // 
         // cmsEstabl
         // 
