@@ -118,7 +118,7 @@ public sealed partial class MainForm : Form
         this.btnClose.TabIndex = 0;
         this.btnClose.Text = "Close";
         this.btnClose.UseVisualStyleBackColor = true;
-        this.btnClose.Click += new System.EventHandler(onAllClospopup);
+        this.btnClose.Click += new System.EventHandler(btnClose_Click);
         // 
         // btnInternet
         // 
@@ -130,7 +130,7 @@ public sealed partial class MainForm : Form
         this.btnInternet.TabIndex = 2;
         this.btnInternet.Text = "DNS";
         this.btnInternet.UseVisualStyleBackColor = true;
-        this.btnInternet.Click += new System.EventHandler(onFlyOverCM);
+        this.btnInternet.Click += new System.EventHandler(btnInternet_Click);
         // 
         // lvResult
         // 
@@ -432,8 +432,8 @@ public sealed partial class MainForm : Form
         this.chkAuto.TabIndex = 8;
         this.chkAuto.Text = "Auto Refresh";
         this.chkAuto.UseVisualStyleBackColor = true;
-        this.chkAuto.CheckedChanged += new System.EventHandler(onFlyOverDNS);
-        this.chkAuto.MouseEnter += new System.EventHandler(onMouseEnteredCMS);
+        this.chkAuto.CheckedChanged += new System.EventHandler(chkAuto_CheckedChanged);
+        this.chkAuto.MouseEnter += new System.EventHandler(chkAuto_MouseEnter);
         // 
         // tmrRefresh
         // 

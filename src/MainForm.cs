@@ -315,7 +315,7 @@ public partial class MainForm
                             ControlExtensions.InvokeSafe(sts, () =>
                             {
                                 tsProgress.PerformStep();
-                                ConvertAddressAndPort(ref row, ref localAddress, ref localHostName);
+                                ResolveLocalAddress(ref row, ref localAddress, ref localHostName);
                                 if (row.dwRemoteAddr != 0)
                                 {
                                     remoteAddress = new IPAddress(BitConverter.GetBytes(row.dwRemoteAddr));
@@ -336,14 +336,14 @@ public partial class MainForm
                     }
                     catch
                     {
-                        TransferRowToPtr(ref rowPtr, ref row);
+                        SkipRow(ref rowPtr, ref row);
 
                         continue;
                     }
 
                     listItem = new ListViewItem();
 
-                    ConvertAddressAndPort(ref row, ref localAddress, ref localHostName);
+                    ResolveLocalAddress(ref row, ref localAddress, ref localHostName);
 
                     if (row.dwRemoteAddr != 0)
                     {
@@ -421,8 +421,8 @@ public partial class MainForm
                     }
 
                     // Each state is shown only when its menu item is checked. Otherwise the row is
-                    // skipped through TransferRowToPtr, which also advances the pointer and the
-                    // progress bar. States outside 1–12 add no state column and are always shown.
+                    // skipped through SkipRow, which also advances the pointer and the progress
+                    // bar. States outside 1–12 add no state column and are always shown.
                     switch (row.dwState)
                     {
                         case (uint)TcpState.MIB_TCP_STATE_CLOSED:
@@ -433,7 +433,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -446,7 +446,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -459,7 +459,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -472,7 +472,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -485,7 +485,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -498,7 +498,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -513,7 +513,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -526,7 +526,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -539,7 +539,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -552,7 +552,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -565,7 +565,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -578,7 +578,7 @@ public partial class MainForm
                             else
                             {
                                 //GOTO NEXT CONNECTION IN LIST (NO ADD/SHOW):
-                                TransferRowToPtr(ref rowPtr, ref row);
+                                SkipRow(ref rowPtr, ref row);
 
                                 continue;
                             }
@@ -595,7 +595,7 @@ public partial class MainForm
                         // are not adjacent still appear.
                         if (prevEntry == localHostName + clientportnr + remoteHostName + serverportnr)
                         {
-                            TransferRowToPtr(ref rowPtr, ref row);
+                            SkipRow(ref rowPtr, ref row);
 
                             continue;
                         }
@@ -851,35 +851,35 @@ public partial class MainForm
     }
 
     /// <summary>
-    /// Fills ClientIP with the reverse-DNS name of the local address, or with its dotted form if
+    /// Fills hostName with the reverse-DNS name of the local address, or with its dotted form if
     /// the lookup fails. This lookup is synchronous and has no timeout. An address of 0 (any
     /// interface) gives "0".
     /// </summary>
-    private static void ConvertAddressAndPort(ref MIB_TCPROW_OWNER_PID row, ref IPAddress Address, ref string ClientIP)
+    private static void ResolveLocalAddress(ref MIB_TCPROW_OWNER_PID row, ref IPAddress address, ref string hostName)
     {
         // IP
         if (row.dwLocalAddr != 0)
         {
-            Address = new IPAddress(BitConverter.GetBytes(row.dwLocalAddr));
+            address = new IPAddress(BitConverter.GetBytes(row.dwLocalAddr));
             try
             {
-                ClientIP = Dns.GetHostEntry(Address).HostName;
+                hostName = Dns.GetHostEntry(address).HostName;
             }
             catch
             {
-                ClientIP = Address.ToString();
+                hostName = address.ToString();
             }
         }
         else
         {
-            ClientIP = row.dwLocalAddr.ToString();
+            hostName = row.dwLocalAddr.ToString();
         }
     }
 
     /// <summary>
     /// Skips a row without showing it. It advances rowPtr by one row and steps the progress bar.
     /// </summary>
-    private void TransferRowToPtr(ref IntPtr rowPtr, ref MIB_TCPROW_OWNER_PID row)
+    private void SkipRow(ref IntPtr rowPtr, ref MIB_TCPROW_OWNER_PID row)
     {
         rowPtr = (IntPtr)((long)rowPtr + Marshal.SizeOf(row));
 
@@ -906,7 +906,7 @@ public partial class MainForm
     /// Starts a full refresh only when at least one state is checked. Bandwidth is measured on a
     /// separate thread, but InvokeSafe runs it back on the UI thread.
     /// </summary>
-    private void onAllClospopup(object sender, EventArgs e)
+    private void btnClose_Click(object sender, EventArgs e)
     {
         bool check = true;
         foreach (ToolStripMenuItem item in ms.Items)
@@ -943,13 +943,13 @@ public partial class MainForm
             btnInternet.Enabled = false;
             System.Threading.Thread workThread = new System.Threading.Thread(delegate ()
                 {
-                    ControlExtensions.InvokeSafe(btnInternet, NumberBandwidth);
+                    ControlExtensions.InvokeSafe(btnInternet, MeasureBandwidth);
                 });
             workThread.Start();
         }
     }
 
-    private void onFlyOverCM(object sender, EventArgs e)
+    private void btnInternet_Click(object sender, EventArgs e)
     {
         btnInternet.Enabled = false;
         btnClose.Enabled = false;
@@ -1064,23 +1064,23 @@ public partial class MainForm
     /// Unchecking also reaches this handler and only stops the timer. Checking it starts an
     /// immediate refresh as well as the 10-second timer.
     /// </summary>
-    private void onFlyOverDNS(object sender, EventArgs e)
+    private void chkAuto_CheckedChanged(object sender, EventArgs e)
     {
         //Switch off auto refresh when no state is selected:
         if (chkAuto.Checked)
         {
-            if (cmsRunning())
+            if (NoStateChecked())
             {
                 tmrRefresh.Enabled = false;
                 chkAuto.Checked = false;
             }
         }
-        // When cmsRunning turned chkAuto off above, this handler re-enters itself; sender.Checked
-        // is then false, so the timer stays off.
+        // When NoStateChecked turned chkAuto off above, this handler re-enters itself;
+        // sender.Checked is then false, so the timer stays off.
         tmrRefresh.Enabled = (sender as CheckBox).Checked;
         if (tmrRefresh.Enabled)
         {
-            onAllClospopup(sender, e);
+            btnClose_Click(sender, e);
         }
     }
 
@@ -1097,7 +1097,7 @@ public partial class MainForm
         //Measure the bandwidth of this machine:
         System.Threading.Thread workThread = new System.Threading.Thread(delegate ()
         {
-            ControlExtensions.InvokeSafe(btnInternet, NumberBandwidth);
+            ControlExtensions.InvokeSafe(btnInternet, MeasureBandwidth);
         });
         workThread.Start();
 
@@ -1156,7 +1156,7 @@ public partial class MainForm
     /// Sleep blocks whichever thread runs this, which is the UI thread when called through
     /// InvokeSafe.
     /// </summary>
-    private void NumberBandwidth()
+    private void MeasureBandwidth()
     {
         lbBandwidth.Text = "Total Bandwidth\n";
         System.Windows.Forms.Application.DoEvents();
@@ -1231,7 +1231,7 @@ public partial class MainForm
     /// </summary>
     private void onTimerTicked(object sender, EventArgs e)
     {
-        if (cmsRunning())
+        if (NoStateChecked())
         {
             tmrRefresh.Enabled = false;
             ControlExtensions.InvokeSafe(chkAuto, () => chkAuto.Checked = tmrRefresh.Enabled);
@@ -1244,7 +1244,7 @@ public partial class MainForm
             btnInternet.Enabled = false;
             System.Threading.Thread workThread = new System.Threading.Thread(delegate ()
             {
-                ControlExtensions.InvokeSafe(btnInternet, NumberBandwidth);
+                ControlExtensions.InvokeSafe(btnInternet, MeasureBandwidth);
             });
             workThread.Start();
         }
@@ -1253,19 +1253,17 @@ public partial class MainForm
     /// <summary>
     /// Calls the check only for its message box when no state is checked; the result is unused.
     /// </summary>
-    private void onMouseEnteredCMS(object sender, EventArgs e)
+    private void chkAuto_MouseEnter(object sender, EventArgs e)
     {
-        var popup_for_closed = cmsRunning();
-
+        NoStateChecked();
     }
 
 
     /// <summary>
     /// Returns true when no state is checked, and shows a message box in that case. Only the first
-    /// menu level and its drop-down items are inspected. The name suggests the reverse of what it
-    /// returns.
+    /// menu level and its drop-down items are inspected.
     /// </summary>
-    private bool cmsRunning()
+    private bool NoStateChecked()
     {
         bool check = true;
         foreach (ToolStripMenuItem item in ms.Items)
