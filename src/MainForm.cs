@@ -352,7 +352,7 @@ public partial class MainForm
                         // Reverse DNS can block for seconds, so it runs on a task and is given
                         // only 250 ms. After that the dotted address is shown instead. The task
                         // keeps running and may still overwrite remoteHostName later.
-                        System.Threading.Tasks.Task WaitGetHost = System.Threading.Tasks.Task.Factory.StartNew(() =>
+                        System.Threading.Tasks.Task remoteLookup = System.Threading.Tasks.Task.Factory.StartNew(() =>
                         {
                             try
                             {
@@ -366,9 +366,9 @@ public partial class MainForm
 
                         try
                         {
-                            WaitGetHost.Wait(250);
+                            remoteLookup.Wait(250);
 
-                            if (!WaitGetHost.IsCompleted)
+                            if (!remoteLookup.IsCompleted)
                             {
                                 remoteHostName = remoteAddress.ToString();
                             }
@@ -392,10 +392,10 @@ public partial class MainForm
                     // first two little-endian bytes are swapped to get the host port. Example:
                     // port 443 (0x01BB) is stored as bytes BB 01 00 00, and BB is read as the low
                     // byte only after the swap.
-                    int clientportnr = (bytes[0] << 8) + bytes[1];
+                    int localPort = (bytes[0] << 8) + bytes[1];
 
                     bytes = BitConverter.GetBytes(row.dwRemotePort);
-                    int serverportnr = (bytes[0] << 8) + bytes[1];
+                    int remotePort = (bytes[0] << 8) + bytes[1];
                     Array.Clear(bytes, 0, bytes.Length);
 
                     listItem.Text = p.ProcessName;
@@ -585,75 +585,75 @@ public partial class MainForm
                             break;
                     }
 
-                    listItem.SubItems.Add(string.Format("{0}:{1}", localHostName, clientportnr));
-                    listItem.SubItems.Add(string.Format("{0}:{1}", remoteHostName, serverportnr));
+                    listItem.SubItems.Add(string.Format("{0}:{1}", localHostName, localPort));
+                    listItem.SubItems.Add(string.Format("{0}:{1}", remoteHostName, remotePort));
 
                     if (row.dwState == Convert.ToUInt32(TcpState.MIB_TCP_STATE_ESTAB))
                     {
                         // Consecutive established rows with the same endpoints are listed only
                         // once. Only the immediately previous row is compared, so duplicates that
                         // are not adjacent still appear.
-                        if (prevEntry == localHostName + clientportnr + remoteHostName + serverportnr)
+                        if (prevEntry == localHostName + localPort + remoteHostName + remotePort)
                         {
                             SkipRow(ref rowPtr, ref row);
 
                             continue;
                         }
 
-                        prevEntry = localHostName + clientportnr + remoteHostName + serverportnr;
+                        prevEntry = localHostName + localPort + remoteHostName + remotePort;
 
-                        int rWsize = Marshal.SizeOf(row);
-                        IntPtr rWptr = Marshal.AllocHGlobal(rWsize);
+                        int rowSize = Marshal.SizeOf(row);
+                        IntPtr rowBuffer = Marshal.AllocHGlobal(rowSize);
                         // The native EStats calls take a pointer to a MIB_TCPROW, so the managed
                         // row is copied into unmanaged memory. Its first five fields match that
                         // layout.
-                        Marshal.StructureToPtr(row, rWptr, true);
+                        Marshal.StructureToPtr(row, rowBuffer, true);
 
-                        IntPtr rOptr = IntPtr.Zero;
-                        IntPtr rODptr = IntPtr.Zero;
+                        IntPtr rwBuffer = IntPtr.Zero;
+                        IntPtr rodBuffer = IntPtr.Zero;
 
-                        int ro_size = 0;
-                        int rod_size = 0;
+                        int rwSize = 0;
+                        int rodSize = 0;
 
                         try
                         {
-                            ListViewItem.ListViewSubItem sitem;
+                            ListViewItem.ListViewSubItem subItem;
 
                             // Turns on path statistics collection for this connection. The 1-byte
                             // buffer matches the Pack = 1 layout of TcpEstatsWriteFlag. Collection
                             // is off by default, so values read before this call would be empty.
-                            TcpEstatsWriteFlag tbo = new TcpEstatsWriteFlag();
+                            TcpEstatsWriteFlag writeFlag = new TcpEstatsWriteFlag();
 
-                            tbo.EnableWrite = true;
-                            ro_size = 1;
-                            rOptr = Marshal.AllocHGlobal(ro_size);
-                            Marshal.StructureToPtr(tbo, rOptr, true);
+                            writeFlag.EnableWrite = true;
+                            rwSize = 1;
+                            rwBuffer = Marshal.AllocHGlobal(rwSize);
+                            Marshal.StructureToPtr(writeFlag, rwBuffer, true);
 
                             // Setting EStats usually needs administrator rights. A non-zero result
                             // here marks the row gray and skips reading stats.
-                            int result_ = SetPerTcpConnectionEStats(rWptr, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, rOptr, 0, ro_size, 0);
+                            int pathSetResult = SetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, rwBuffer, 0, rwSize, 0);
 
-                            TcpEstatsToggles bo = new TcpEstatsToggles();
+                            TcpEstatsToggles toggles = new TcpEstatsToggles();
 
-                            bo.EnableRead = true;
-                            bo.EnableCollection = true;
+                            toggles.EnableRead = true;
+                            toggles.EnableCollection = true;
 
-                            ro_size = Marshal.SizeOf(bo);
-                            Marshal.FreeHGlobal(rOptr);
-                            rOptr = Marshal.AllocHGlobal(ro_size);
+                            rwSize = Marshal.SizeOf(toggles);
+                            Marshal.FreeHGlobal(rwBuffer);
+                            rwBuffer = Marshal.AllocHGlobal(rwSize);
 
-                            Marshal.StructureToPtr(bo, rOptr, true);
+                            Marshal.StructureToPtr(toggles, rwBuffer, true);
 
                             // Bandwidth collection needs both read and collection flags. Its
                             // result is checked only later, together with the bandwidth read.
-                            int resultb_ = SetPerTcpConnectionEStats(rWptr, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, rOptr, 0, ro_size, 0);
+                            int bandwidthSetResult = SetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, rwBuffer, 0, rwSize, 0);
 
-                            if (result_ != 0)
+                            if (pathSetResult != 0)
                             {
                                 //MARK AS FAILED:
                                 listItem.UseItemStyleForSubItems = false;
                                 listItem.ForeColor = Color.Gray;
-                                listItem.ToolTipText = String.Format("Reading additional Link details of connection failed{0}Right click for details and retry", new Win32Exception(result_).Message);
+                                listItem.ToolTipText = String.Format("Reading additional Link details of connection failed{0}Right click for details and retry", new Win32Exception(pathSetResult).Message);
 
                                 ControlExtensions.InvokeSafe(sts, () =>
                                 {
@@ -673,63 +673,63 @@ public partial class MainForm
                             // One buffer sized for the path struct is also reused for the
                             // bandwidth read. The bandwidth struct is smaller, so it fits, but
                             // that read overwrites the start of the buffer. For this reason path
-                            // data must be read before result2 is used.
-                            rod_size = Marshal.SizeOf(typeof(TCP_ESTATS_PATH_ROD_v0));
-                            rODptr = Marshal.AllocHGlobal(rod_size);
+                            // data must be read before bandwidthResult is used.
+                            rodSize = Marshal.SizeOf(typeof(TCP_ESTATS_PATH_ROD_v0));
+                            rodBuffer = Marshal.AllocHGlobal(rodSize);
 
-                            uint result = GetPerTcpConnectionEStats(rWptr, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, (IntPtr)0,
+                            uint pathResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, (IntPtr)0,
                                                                           0, 0, (IntPtr)0, 0, 0,
-                                                                          rODptr, 0, rod_size);
+                                                                          rodBuffer, 0, rodSize);
 
-                            int bandwidth_size = Marshal.SizeOf(typeof(TCP_ESTATS_BANDWIDTH_ROD_v0));
+                            int bandwidthSize = Marshal.SizeOf(typeof(TCP_ESTATS_BANDWIDTH_ROD_v0));
 
-                            uint result2 = GetPerTcpConnectionEStats(rWptr, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, (IntPtr)0,
+                            uint bandwidthResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, (IntPtr)0,
                                                                       0, 0, (IntPtr)0, 0, 0,
-                                                                      rODptr, 0, bandwidth_size);
+                                                                      rodBuffer, 0, bandwidthSize);
 
-                            if (result == 0)
+                            if (pathResult == 0)
                             {
-                                // Path values are read from rODptr after the bandwidth call has
+                                // Path values are read from rodBuffer after the bandwidth call has
                                 // written into the same buffer.
-                                TCP_ESTATS_PATH_ROD_v0 rod = (TCP_ESTATS_PATH_ROD_v0)Marshal.PtrToStructure(rODptr,
+                                TCP_ESTATS_PATH_ROD_v0 pathRod = (TCP_ESTATS_PATH_ROD_v0)Marshal.PtrToStructure(rodBuffer,
                                                                     typeof(TCP_ESTATS_PATH_ROD_v0));
 
                                 // A MaxRtt of 0 is taken as no valid samples. Min and Max are then
                                 // shown as 0, while SmoothedRtt is still shown and coloured.
-                                if (rod.MaxRtt != 0)//0 value indicates a failure to properly get data
+                                if (pathRod.MaxRtt != 0)//0 value indicates a failure to properly get data
                                 {
-                                    listItem.SubItems.Add(string.Format("{0}", rod.MaxRtt));
-                                    listItem.SubItems.Add(string.Format("{0}", rod.MinRtt));
-                                    sitem = listItem.SubItems.Add(string.Format("{0}", rod.SmoothedRtt));
+                                    listItem.SubItems.Add(string.Format("{0}", pathRod.MaxRtt));
+                                    listItem.SubItems.Add(string.Format("{0}", pathRod.MinRtt));
+                                    subItem = listItem.SubItems.Add(string.Format("{0}", pathRod.SmoothedRtt));
                                     listItem.UseItemStyleForSubItems = false;
 
                                     // Colour bands for smoothed RTT in ms: 100–200 orange, 201–499
                                     // orange-red, 500 and above red. Below 100 keeps the default
                                     // colour. A later band's tooltip replaces an earlier one.
-                                    if ((rod.SmoothedRtt >= 100 && rod.SmoothedRtt <= 200))
+                                    if ((pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200))
                                     {
-                                        sitem.ForeColor = Color.Orange;
+                                        subItem.ForeColor = Color.Orange;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Moderate latency (100-200ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((rod.SmoothedRtt > 200 && rod.SmoothedRtt < 500))
+                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500))
                                     {
-                                        sitem.ForeColor = Color.OrangeRed;
+                                        subItem.ForeColor = Color.OrangeRed;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}High latency (200-500ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((rod.SmoothedRtt > 200 && rod.SmoothedRtt >= 500))
+                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt >= 500))
                                     {
-                                        sitem.ForeColor = Color.Red;
+                                        subItem.ForeColor = Color.Red;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Very high latency (500ms or more)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
                                     // The average is SumRtt / CountRtt in integer division.
                                     // Example: 250 / 3 = 83. With no samples, -1 is shown to avoid
                                     // a divide by zero.
-                                    if (rod.CountRtt != 0)
+                                    if (pathRod.CountRtt != 0)
                                     {
-                                        listItem.SubItems.Add(string.Format("{0}", rod.SumRtt / rod.CountRtt));
+                                        listItem.SubItems.Add(string.Format("{0}", pathRod.SumRtt / pathRod.CountRtt));
                                     }
                                     else
                                     {
@@ -740,24 +740,24 @@ public partial class MainForm
                                 {
                                     listItem.SubItems.Add(string.Format("{0}", 0));
                                     listItem.SubItems.Add(string.Format("{0}", 0));
-                                    sitem = listItem.SubItems.Add(string.Format("{0}", rod.SmoothedRtt));
+                                    subItem = listItem.SubItems.Add(string.Format("{0}", pathRod.SmoothedRtt));
                                     listItem.UseItemStyleForSubItems = false;
 
-                                    if ((rod.SmoothedRtt >= 100 && rod.SmoothedRtt <= 200))
+                                    if ((pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200))
                                     {
-                                        sitem.ForeColor = Color.Orange;
+                                        subItem.ForeColor = Color.Orange;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Moderate latency (100-200ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((rod.SmoothedRtt > 200 && rod.SmoothedRtt < 500))
+                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500))
                                     {
-                                        sitem.ForeColor = Color.OrangeRed;
+                                        subItem.ForeColor = Color.OrangeRed;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}High latency (200-500ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((rod.SmoothedRtt > 200 && rod.SmoothedRtt >= 500))
+                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt >= 500))
                                     {
-                                        sitem.ForeColor = Color.Red;
+                                        subItem.ForeColor = Color.Red;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Very high latency (500ms or more)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
@@ -766,23 +766,23 @@ public partial class MainForm
 
                                 // Bandwidth columns are added only when both the set and the get
                                 // succeeded. Otherwise the row ends after the RTT columns.
-                                if (result2 == 0 & resultb_ == 0)
+                                if (bandwidthResult == 0 & bandwidthSetResult == 0)
                                 {
-                                    TCP_ESTATS_BANDWIDTH_ROD_v0 rod2 = (TCP_ESTATS_BANDWIDTH_ROD_v0)Marshal.PtrToStructure(rODptr,
+                                    TCP_ESTATS_BANDWIDTH_ROD_v0 bandwidthRod = (TCP_ESTATS_BANDWIDTH_ROD_v0)Marshal.PtrToStructure(rodBuffer,
                                                                 typeof(TCP_ESTATS_BANDWIDTH_ROD_v0));
 
-                                    if ((rod2.InboundBandwidth != 0) | (rod2.OutboundBandwidth != 0))
+                                    if ((bandwidthRod.InboundBandwidth != 0) | (bandwidthRod.OutboundBandwidth != 0))
                                     {
-                                        if (rod2.InboundBandwidth != 0)
+                                        if (bandwidthRod.InboundBandwidth != 0)
                                         {
                                             // Bandwidth is shown in units of 1024 of the reported
                                             // value, rounded down. Example: 3 000 000 / 1024 =
                                             // 2929.
-                                            sitem = listItem.SubItems.Add(string.Format("{0} {1}", rod2.InboundBandwidth / 1024, string.Empty));
+                                            subItem = listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.InboundBandwidth / 1024, string.Empty));
                                             listItem.UseItemStyleForSubItems = false;
-                                            if (rod2.InboundBandwidthPeaked == true)
+                                            if (bandwidthRod.InboundBandwidthPeaked == true)
                                             {
-                                                sitem.ForeColor = Color.Red;
+                                                subItem.ForeColor = Color.Red;
                                                 // Sub-item 9 is the inbound column just added:
                                                 // process, app, state, from, to, max, min, smoothed,
                                                 // average, then inbound.
@@ -791,16 +791,16 @@ public partial class MainForm
                                         }
                                         else
                                         {
-                                            listItem.SubItems.Add(string.Format("{0} {1}", rod2.InboundBandwidth, string.Empty));
+                                            listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.InboundBandwidth, string.Empty));
                                         }
 
-                                        if (rod2.OutboundBandwidth != 0)
+                                        if (bandwidthRod.OutboundBandwidth != 0)
                                         {
-                                            sitem = listItem.SubItems.Add(string.Format("{0} {1}", rod2.OutboundBandwidth / 1024, string.Empty));
+                                            subItem = listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.OutboundBandwidth / 1024, string.Empty));
                                             listItem.UseItemStyleForSubItems = false;
-                                            if (rod2.OutboundBandwidthPeaked == true)
+                                            if (bandwidthRod.OutboundBandwidthPeaked == true)
                                             {
-                                                sitem.ForeColor = Color.Red;
+                                                subItem.ForeColor = Color.Red;
                                                 // Sub-item 10 is the outbound column just added, one
                                                 // after inbound.
                                                 listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}{2}Link Outbound Bandwidth Peaked at {5}{2}Outbound throughput is limited, reduce uploads to improve speed", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text, listItem.SubItems[10].Text);
@@ -808,7 +808,7 @@ public partial class MainForm
                                         }
                                         else
                                         {
-                                            listItem.SubItems.Add(string.Format("{0} {1}", rod2.OutboundBandwidth, string.Empty));
+                                            listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.OutboundBandwidth, string.Empty));
                                         }
                                     }
                                 }
@@ -816,11 +816,11 @@ public partial class MainForm
                         }
                         finally
                         {
-                            Marshal.FreeHGlobal(rWptr);
+                            Marshal.FreeHGlobal(rowBuffer);
                             // FreeHGlobal accepts IntPtr.Zero, so any buffer never allocated is
                             // freed without error.
-                            Marshal.FreeHGlobal(rODptr);
-                            Marshal.FreeHGlobal(rOptr);
+                            Marshal.FreeHGlobal(rodBuffer);
+                            Marshal.FreeHGlobal(rwBuffer);
                         }
                     }
 
