@@ -908,28 +908,28 @@ public partial class MainForm
     /// </summary>
     private void btnClose_Click(object sender, EventArgs e)
     {
-        bool check = true;
+        bool noneChecked = true;
         foreach (ToolStripMenuItem item in ms.Items)
         {
             if (item.Checked)
             {
-                check = false;
+                noneChecked = false;
                 break;
             }
             foreach (ToolStripMenuItem sitem in item.DropDownItems)
             {
                 if (sitem.Checked)
                 {
-                    check = false;
+                    noneChecked = false;
                     break;
                 }
             }
-            if (!check)
+            if (!noneChecked)
             {
                 break;
             }
         }
-        if (check)
+        if (noneChecked)
         {
             MessageBox.Show("No states selected!", "None selected", MessageBoxButtons.OK, MessageBoxIcon.Stop);
         }
@@ -1161,60 +1161,60 @@ public partial class MainForm
         lbBandwidth.Text = "Total Bandwidth\n";
         System.Windows.Forms.Application.DoEvents();
 
-        int def = gbBandwidth.Height;
+        int startHeight = gbBandwidth.Height;
 
         NetworkInterface[] networks = NetworkInterface.GetAllNetworkInterfaces();
 
         foreach (NetworkInterface network in networks)
         {
-            int Upseconds = 0;
+            int uploadKbps = 0;
 
-            int downseconds = 0;
+            int downloadKbps = 0;
 
-            long upbytes = 0;
+            long lastBytesSent = 0;
 
-            long downbytes = 0;
+            long lastBytesReceived = 0;
             if (network.OperationalStatus == OperationalStatus.Up)
             {
-                bool dostop = false;
+                bool skipAdapter = false;
                 if (network.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 {
-                    int measuredtime = 2;
+                    int samples = 2;
 
-                    for (int count = 0; count < measuredtime; count++)
+                    for (int count = 0; count < samples; count++)
                     {
                         IPv4InterfaceStatistics stats = network.GetIPv4Statistics();
 
                         // An adapter with zero bytes in either direction is left out of the list.
                         if ((stats.BytesReceived == 0) | (stats.BytesSent == 0))
                         {
-                            dostop = true;
+                            skipAdapter = true;
                         }
                         else
                         {
                             // On the first pass the previous counts are 0, so this value is the
                             // total and is overwritten by the second pass. The cast to int can
                             // wrap for very large totals, but only the second-pass delta is shown.
-                            Upseconds = (int)(long)((stats.BytesSent - upbytes) / 1024) * 8;
-                            downseconds = (int)(long)((stats.BytesReceived - downbytes) / 1024) * 8;
+                            uploadKbps = (int)((stats.BytesSent - lastBytesSent) / 1024) * 8;
+                            downloadKbps = (int)((stats.BytesReceived - lastBytesReceived) / 1024) * 8;
 
-                            upbytes = stats.BytesSent;
-                            downbytes = stats.BytesReceived;
+                            lastBytesSent = stats.BytesSent;
+                            lastBytesReceived = stats.BytesReceived;
 
-                            if (count < measuredtime - 1)
+                            if (count < samples - 1)
                             {
                                 System.Threading.Thread.Sleep(1000);
                             }
                         }
                     }
 
-                    if (!dostop)
+                    if (!skipAdapter)
                     {
                         if (lbBandwidth.Text == "Total Bandwidth\n")
                         {
                             lbBandwidth.Text = string.Empty;
                         }
-                        lbBandwidth.Text += string.Format("{0} - {1}Mb{2}Download:{3}Kbps    Upload:{4}Kbps\n", network.Name, network.Speed / 1000000, Environment.NewLine, downseconds, Upseconds);
+                        lbBandwidth.Text += string.Format("{0} - {1}Mb{2}Download:{3}Kbps    Upload:{4}Kbps\n", network.Name, network.Speed / 1000000, Environment.NewLine, downloadKbps, uploadKbps);
                     }
                 }
             }
@@ -1222,7 +1222,7 @@ public partial class MainForm
 
         // gbBandwidth auto-sizes to the label, so the list is shifted down by however much the
         // group box grew.
-        lvResult.Top = listViewTop + gbBandwidth.Height - def;
+        lvResult.Top = listViewTop + gbBandwidth.Height - startHeight;
     }
 
     /// <summary>
@@ -1265,32 +1265,32 @@ public partial class MainForm
     /// </summary>
     private bool NoStateChecked()
     {
-        bool check = true;
+        bool noneChecked = true;
         foreach (ToolStripMenuItem item in ms.Items)
         {
             if (item.Checked)
             {
-                check = false;
+                noneChecked = false;
                 break;
             }
             foreach (ToolStripMenuItem sitem in item.DropDownItems)
             {
                 if (sitem.Checked)
                 {
-                    check = false;
+                    noneChecked = false;
                     break;
                 }
             }
-            if (!check)
+            if (!noneChecked)
             {
                 break;
             }
         }
-        if (check)
+        if (noneChecked)
         {
             MessageBox.Show("No states selected!", "None selected", MessageBoxButtons.OK, MessageBoxIcon.Stop);
         }
 
-        return check;
+        return noneChecked;
     }
 }
