@@ -238,8 +238,8 @@ public partial class MainForm
     public void LoadConnections()
     {
         int size = 0;
-        // 2 is AF_INET, so only IPv4 connections are listed.
-        const int af = 2;
+        // Only IPv4 connections are listed.
+        const int af = (int)System.Net.Sockets.AddressFamily.InterNetwork;
 
         // Get the size of the data.
         //ALL OF THEM:
@@ -588,7 +588,7 @@ public partial class MainForm
                     listItem.SubItems.Add(string.Format("{0}:{1}", localHostName, localPort));
                     listItem.SubItems.Add(string.Format("{0}:{1}", remoteHostName, remotePort));
 
-                    if (row.dwState == Convert.ToUInt32(TcpState.MIB_TCP_STATE_ESTAB))
+                    if (row.dwState == (uint)TcpState.MIB_TCP_STATE_ESTAB)
                     {
                         // Consecutive established rows with the same endpoints are listed only
                         // once. Only the immediately previous row is compared, so duplicates that
@@ -677,14 +677,14 @@ public partial class MainForm
                             rodSize = Marshal.SizeOf(typeof(TCP_ESTATS_PATH_ROD_v0));
                             rodBuffer = Marshal.AllocHGlobal(rodSize);
 
-                            uint pathResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, (IntPtr)0,
-                                                                          0, 0, (IntPtr)0, 0, 0,
+                            uint pathResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsPath, IntPtr.Zero,
+                                                                          0, 0, IntPtr.Zero, 0, 0,
                                                                           rodBuffer, 0, rodSize);
 
                             int bandwidthSize = Marshal.SizeOf(typeof(TCP_ESTATS_BANDWIDTH_ROD_v0));
 
-                            uint bandwidthResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, (IntPtr)0,
-                                                                      0, 0, (IntPtr)0, 0, 0,
+                            uint bandwidthResult = GetPerTcpConnectionEStats(rowBuffer, TCP_ESTATS_TYPE.TcpConnectionEstatsBandwidth, IntPtr.Zero,
+                                                                      0, 0, IntPtr.Zero, 0, 0,
                                                                       rodBuffer, 0, bandwidthSize);
 
                             if (pathResult == 0)
@@ -706,19 +706,19 @@ public partial class MainForm
                                     // Colour bands for smoothed RTT in ms: 100–200 orange, 201–499
                                     // orange-red, 500 and above red. Below 100 keeps the default
                                     // colour. A later band's tooltip replaces an earlier one.
-                                    if ((pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200))
+                                    if (pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200)
                                     {
                                         subItem.ForeColor = Color.Orange;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Moderate latency (100-200ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500))
+                                    if (pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500)
                                     {
                                         subItem.ForeColor = Color.OrangeRed;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}High latency (200-500ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt >= 500))
+                                    if (pathRod.SmoothedRtt >= 500)
                                     {
                                         subItem.ForeColor = Color.Red;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Very high latency (500ms or more)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
@@ -743,19 +743,19 @@ public partial class MainForm
                                     subItem = listItem.SubItems.Add(string.Format("{0}", pathRod.SmoothedRtt));
                                     listItem.UseItemStyleForSubItems = false;
 
-                                    if ((pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200))
+                                    if (pathRod.SmoothedRtt >= 100 && pathRod.SmoothedRtt <= 200)
                                     {
                                         subItem.ForeColor = Color.Orange;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Moderate latency (100-200ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500))
+                                    if (pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt < 500)
                                     {
                                         subItem.ForeColor = Color.OrangeRed;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}High latency (200-500ms)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
                                     }
 
-                                    if ((pathRod.SmoothedRtt > 200 && pathRod.SmoothedRtt >= 500))
+                                    if (pathRod.SmoothedRtt >= 500)
                                     {
                                         subItem.ForeColor = Color.Red;
                                         listItem.ToolTipText = String.Format("RTT Values {0} {1}{2}From: {3}{2}To: {4}{2}Very high latency (500ms or more)", listItem.SubItems[0].Text, listItem.SubItems[1].Text, Environment.NewLine, listItem.SubItems[3].Text, listItem.SubItems[4].Text);
@@ -780,7 +780,7 @@ public partial class MainForm
                                             // 2929.
                                             subItem = listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.InboundBandwidth / 1024, string.Empty));
                                             listItem.UseItemStyleForSubItems = false;
-                                            if (bandwidthRod.InboundBandwidthPeaked == true)
+                                            if (bandwidthRod.InboundBandwidthPeaked)
                                             {
                                                 subItem.ForeColor = Color.Red;
                                                 // Sub-item 9 is the inbound column just added:
@@ -798,7 +798,7 @@ public partial class MainForm
                                         {
                                             subItem = listItem.SubItems.Add(string.Format("{0} {1}", bandwidthRod.OutboundBandwidth / 1024, string.Empty));
                                             listItem.UseItemStyleForSubItems = false;
-                                            if (bandwidthRod.OutboundBandwidthPeaked == true)
+                                            if (bandwidthRod.OutboundBandwidthPeaked)
                                             {
                                                 subItem.ForeColor = Color.Red;
                                                 // Sub-item 10 is the outbound column just added, one
