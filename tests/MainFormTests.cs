@@ -263,7 +263,8 @@ public class MainFormTests : IClassFixture<RunningProgram>, IDisposable
             SetStates(false, false);
             form.BeginInvoke((Action)(() => auto.Checked = true));
             Assert.Equal("None selected", CloseMessageBox());
-            Assert.False(OnUi(() => auto.Checked || timer.Enabled));
+            // The handler that showed the box finishes only after the box has closed.
+            WaitFor(() => OnUi(() => !auto.Checked && !timer.Enabled));
         }
         finally
         {
