@@ -421,8 +421,8 @@ public partial class MainForm
                     }
 
                     // Each state is shown only when its menu item is checked. Otherwise the row is
-                    // skipped through SkipRow, which also advances the pointer and the progress
-                    // bar. States outside 1–12 add no state column and are always shown.
+                    // skipped through SkipRow, which also advances the pointer and the
+                    // progress bar. States outside 1–12 add no state column and are always shown.
                     switch (row.dwState)
                     {
                         case (uint)TcpState.MIB_TCP_STATE_CLOSED:
@@ -1075,8 +1075,8 @@ public partial class MainForm
                 chkAuto.Checked = false;
             }
         }
-        // When NoStateChecked turned chkAuto off above, this handler re-enters itself;
-        // sender.Checked is then false, so the timer stays off.
+        // When NoStateChecked turned chkAuto off above, this handler re-enters itself; sender.Checked
+        // is then false, so the timer stays off.
         tmrRefresh.Enabled = (sender as CheckBox).Checked;
         if (tmrRefresh.Enabled)
         {
